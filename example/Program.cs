@@ -159,7 +159,11 @@ public class Host
                     if (atom == null) Console.WriteLine($"no such atom: {words[1]}");
                     else SuperController.singleton.RemoveAtom(atom);
                     break;
-                case "load": SceneManager.LoadScene("Loaded"); break;
+                case "load":
+                    // A new scene starts with nothing selected in the game.
+                    SuperController.singleton.ClearSelection();
+                    SceneManager.LoadScene("Loaded");
+                    break;
                 case "wait": EngineLoop.Wait(Num(words[1])); break;
                 case "show": break;
                 default: Console.WriteLine($"unknown command: {line}"); break;

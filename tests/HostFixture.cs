@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -23,6 +24,20 @@ public abstract class HostTest : IDisposable
 
     /// <summary>Runs one example line a frame.</summary>
     protected void Run(params string[] lines) { foreach (var line in lines) Host.Run(line); }
+
+    /// <summary>The number of the first control shown as [N text] in the last GUI pass, on a line holding <paramref name="line"/>.</summary>
+    protected static int Control(string text, string line = "")
+    {
+        foreach (var row in EngineLoop.LastGui.Split('\n'))
+        {
+            var m = Regex.Match(row, @"\[(\d+) " + Regex.Escape(text) + @"\]");
+            if (row.Contains(line) && m.Success) return int.Parse(m.Groups[1].Value);
+        }
+        throw new Xunit.Sdk.XunitException($"no control [{text}] on a line with '{line}' in:\n{EngineLoop.LastGui}");
+    }
+
+    /// <summary>Clicks the control shown as [N text] in the last pass, with mouse button b.</summary>
+    protected void Click(string text, string line = "", int button = 0) => Run($"click {Control(text, line)} {button}");
 
     protected FreeControllerV3 Ctrl(string spec) => Host.Ctrl(spec);
 
