@@ -7,7 +7,7 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// Each test gets the example's scene with the plug-in loaded, and its console output; the engine's
+/// Each test gets the example's scene with the plug-in loaded and started, and its console output; the engine's
 /// statics are shared, so the plug-in is unloaded and the engine reset after each test.
 /// </summary>
 public abstract class HostTest : IDisposable
@@ -20,6 +20,7 @@ public abstract class HostTest : IDisposable
     {
         Console.SetOut(Log);
         Host = Host.Start(vr);
+        Host.Run("");   // the plug-in's Start
     }
 
     /// <summary>Runs one example line a frame.</summary>
