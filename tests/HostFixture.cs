@@ -37,8 +37,8 @@ public abstract class HostTest : IDisposable
         throw new Xunit.Sdk.XunitException($"no control [{text}] on a line with '{line}' in:\n{EngineLoop.LastGui}");
     }
 
-    /// <summary>Clicks the control shown as [N text] in the last pass, with mouse button b.</summary>
-    protected void Click(string text, string line = "", int button = 0) => Run($"click {Control(text, line)} {button}");
+    /// <summary>Clicks the control shown as [N text] in the last pass with mouse button b, then runs a frame to show the change.</summary>
+    protected void Click(string text, string line = "", int button = 0) => Run($"click {Control(text, line)} {button}", "");
 
     protected FreeControllerV3 Ctrl(string spec) => Host.Ctrl(spec);
 
