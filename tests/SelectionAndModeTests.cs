@@ -108,9 +108,22 @@ public class SelectionAndModeTests : HostTest
     {
         Run("wait 5");   // the first tree comes with the four-second poll
         Assert.Contains("CUA", EngineLoop.LastGui);
-        Run("add Cube Box2", "");
+        Run("hold Mouse0", "add Cube Box2", "");
+        Assert.DoesNotContain("Uncategorized", EngineLoop.LastGui);   // not while the left button is down
+        Run("release Mouse0");
         Assert.Contains("Uncategorized", EngineLoop.LastGui);
         Run("remove CUA", "");
         Assert.DoesNotContain("CUA", EngineLoop.LastGui);
+    }
+
+    [Fact]
+    public void WithoutTheGamesCanvasesBothHiddenObjectsGoUnderAnyCanvas()
+    {
+        UnityEngine.Object.Destroy(GameObject.Find("WorldScaleAdjust"));
+        UnityEngine.Object.Destroy(GameObject.Find("MainWindowUI"));
+        new GameObject("OtherCanvas").AddComponent<Canvas>();
+        Run("press BackQuote");
+        Assert.True(GameObject.Find("OtherCanvas/Blender_WASD_Trap"));
+        Assert.True(GameObject.Find("OtherCanvas/BlenderOutliner_Trap"));
     }
 }
