@@ -33,7 +33,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => !IsNull(o);
         public override bool Equals(object other) => base.Equals(other);
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name;
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -207,13 +206,19 @@ namespace UnityEngine
     {
         internal bool started;
 
-        /// <summary>Calls a message such as Update by name, private or not, as the engine does.</summary>
+        /// <summary>
+        /// Calls a message such as Update by name, private or not, as the engine does; an exception
+        /// is logged and the frame goes on.
+        /// </summary>
         internal void Send(string message)
         {
             for (var type = GetType(); type != null; type = type.BaseType)
             {
                 var method = type.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                if (method != null) { method.Invoke(this, null); return; }
+                if (method == null) continue;
+                try { method.Invoke(this, null); }
+                catch (TargetInvocationException e) { Console.WriteLine($"{e.InnerException.GetType().Name} in {GetType().Name}.{message}: {e.InnerException.Message}"); }
+                return;
             }
         }
     }

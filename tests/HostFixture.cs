@@ -50,5 +50,7 @@ public abstract class HostTest : IDisposable
         Host.Unload();
         EngineLoop.Reset();
         Console.SetOut(console);
+        // The engine logs a plug-in's exception and goes on; no test may have caused one.
+        Assert.DoesNotContain("Exception in ", Log.ToString());
     }
 }
