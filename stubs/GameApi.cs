@@ -37,7 +37,6 @@ public class SuperController : MonoBehaviour
     public void RemoveAtom(Atom atom)
     {
         if (!atoms.Remove(atom)) return;
-        if (selectedController != null && selectedController.containingAtom == atom) selectedController = null;
         onAtomRemovedHandlers?.Invoke(atom);
         Destroy(atom.gameObject);
     }
