@@ -24,8 +24,11 @@ namespace UnityEngine
 
         internal virtual void DestroyNow() { destroyed = true; }
 
-        public static T FindObjectOfType<T>() where T : Object =>
-            GameObject.all.Where(go => go.activeInHierarchy).SelectMany(go => go.components).OfType<T>().FirstOrDefault();
+        public static T FindObjectOfType<T>() where T : Object => Active<T>().FirstOrDefault();
+
+        /// <summary>The components of type T on active objects, in the order the objects were made.</summary>
+        internal static List<T> Active<T>() where T : Object =>
+            GameObject.all.Where(go => go.activeInHierarchy).SelectMany(go => go.components).OfType<T>().ToList();
 
         private static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
         public static bool operator ==(Object a, Object b) => IsNull(a) || IsNull(b) ? IsNull(a) && IsNull(b) : ReferenceEquals(a, b);
@@ -241,11 +244,8 @@ namespace UnityEngine
         public float fieldOfView { get; set; } = 60f;
         public float aspect => (float)Screen.width / Screen.height;
 
-        internal static IEnumerable<Camera> allCameras =>
-            GameObject.all.Where(go => go.activeInHierarchy).SelectMany(go => go.components).OfType<Camera>().ToList();
-
         /// <summary>The first camera made that is still there and active.</summary>
-        public static Camera main => allCameras.FirstOrDefault();
+        public static Camera main => Active<Camera>().FirstOrDefault();
 
         private float HalfHeight => (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
 
@@ -392,7 +392,7 @@ namespace UnityEngine
             foreach (var b in Running()) if (!b.started) { b.started = true; b.Send("Start"); }
             foreach (var b in Running()) if (b.started) b.Send("Update");
             GL.lines.Clear();
-            foreach (var cam in Camera.allCameras) Camera.onPostRender?.Invoke(cam);
+            foreach (var cam in Object.Active<Camera>()) Camera.onPostRender?.Invoke(cam);
             GUI.BeginPass(Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift),
                           Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl));
             foreach (var b in Running()) { b.Send("OnGUI"); GUI.DrawWindows(); }
@@ -401,8 +401,7 @@ namespace UnityEngine
             Wait(FrameStep);
         }
 
-        private static List<MonoBehaviour> Running() =>
-            GameObject.all.Where(go => go.activeInHierarchy).SelectMany(go => go.components).OfType<MonoBehaviour>().Where(b => b).ToList();
+        private static List<MonoBehaviour> Running() => Object.Active<MonoBehaviour>().Where(b => b).ToList();
 
         /// <summary>Destroys every object and puts the engine's statics back, so a new scene starts clean.</summary>
         public static void Reset()
