@@ -215,6 +215,8 @@ namespace UnityEngine
         /// </summary>
         internal void Send(string message)
         {
+            // A behaviour destroyed earlier in the frame gets no further messages.
+            if (destroyed) return;
             for (var type = GetType(); type != null; type = type.BaseType)
             {
                 var method = type.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
@@ -389,19 +391,17 @@ namespace UnityEngine
 
         public static void Frame()
         {
-            foreach (var b in Running()) if (!b.started) { b.started = true; b.Send("Start"); }
-            foreach (var b in Running()) if (b.started) b.Send("Update");
+            foreach (var b in Object.Active<MonoBehaviour>()) if (!b.started) { b.started = true; b.Send("Start"); }
+            foreach (var b in Object.Active<MonoBehaviour>()) if (b.started) b.Send("Update");
             GL.lines.Clear();
             foreach (var cam in Object.Active<Camera>()) Camera.onPostRender?.Invoke(cam);
             GUI.BeginPass(Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift),
                           Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl));
-            foreach (var b in Running()) { b.Send("OnGUI"); GUI.DrawWindows(); }
+            foreach (var b in Object.Active<MonoBehaviour>()) { b.Send("OnGUI"); GUI.DrawWindows(); }
             Input.down.Clear();
             Input.inputString = "";
             Wait(FrameStep);
         }
-
-        private static List<MonoBehaviour> Running() => Object.Active<MonoBehaviour>().Where(b => b).ToList();
 
         /// <summary>Destroys every object and puts the engine's statics back, so a new scene starts clean.</summary>
         public static void Reset()
