@@ -343,10 +343,10 @@ namespace UnityEngine
         internal static readonly List<Line> lines = new List<Line>();
         private static UnityEngine.Color current = UnityEngine.Color.white;
         private static Vector3? open;
-        private static int matrixDepth;
 
-        public static void PushMatrix() { matrixDepth++; }
-        public static void PopMatrix() { matrixDepth--; }
+        // Vertices are recorded as the world positions given, so no matrix stack is kept.
+        public static void PushMatrix() { }
+        public static void PopMatrix() { }
         public static void Begin(int mode) { open = null; }
         public static void End() { open = null; }
         public static void Color(UnityEngine.Color c) { current = c; }
@@ -358,7 +358,7 @@ namespace UnityEngine
             open = null;
         }
 
-        internal static void Reset() { lines.Clear(); current = UnityEngine.Color.white; open = null; matrixDepth = 0; }
+        internal static void Reset() { lines.Clear(); current = UnityEngine.Color.white; open = null; }
     }
 
     /// <summary>
