@@ -764,10 +764,10 @@ namespace BlenderSuite
                 }
                 else 
                 { 
-                    Vector3 screenPos = cam.WorldToScreenPoint(mainActiveTransform.position); 
+                    Vector3 screenPos = cam.WorldToScreenPoint(mainStartPos); 
                     float d = (initialMouseDist < 10f) ? 100f : initialMouseDist; 
-                    // The ratio is the current cursor distance from the main target on screen over
-                    // the start distance, e.g. 150 px over 100 px gives 1.5.
+                    // The ratio is the current cursor distance from the main target's start position
+                    // on screen over the start distance, e.g. 150 px over 100 px gives 1.5.
                     scaleRatio = Vector2.Distance((Vector2)Input.mousePosition, (Vector2)screenPos) / d; 
                     if (scaleRatio < 0.01f) scaleRatio = 0.01f; 
                     liveValueDisplay = $"{scaleRatio:F3} x"; 

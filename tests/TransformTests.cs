@@ -78,6 +78,12 @@ public class TransformTests : HostTest
         Near(new Vector3(-1, 1.2f, 0.1f), LHand.transform.position);
         Near(new Vector3(1, 1.2f, 0.1f), RHand.transform.position);
         Near(Vector3.one, LHand.transform.localScale);
+
+        var screen = Camera.main.WorldToScreenPoint(RHand.transform.position);
+        Run($"mouse {screen.x + 100} {screen.y}", "press S", $"mouse {screen.x + 200} {screen.y}", "", "");
+        Assert.Contains("2.000 x", EngineLoop.LastGui);
+        Near(new Vector3(-2, 1.2f, 0.1f), LHand.transform.position);
+        Near(new Vector3(2, 1.2f, 0.1f), RHand.transform.position);
     }
 
     [Fact]
