@@ -544,8 +544,9 @@ namespace BlenderSuite
             }
 
             // Null makes the undo system record the scene's selected controller, matching the
-            // fallback target above.
+            // fallback target above; mirror partners are recorded too, so undo puts them back.
             _undo.RecordBeforeState(selection.Count > 0 ? selection : null); 
+            foreach (var m in mirrorTargets) _undo.AddBeforeState(m.controller);
             
             // The main target is the last selected controller when it is among the targets, else
             // the first target; the last-target branch runs only when no last selection is known.
@@ -621,7 +622,7 @@ namespace BlenderSuite
             mirrorTargets.Add(t);
         }
         
-        private TargetData CreateTargetData(FreeControllerV3 ctrl)
+        private static TargetData CreateTargetData(FreeControllerV3 ctrl)
         {
             // Start scale parameter defaults to 1 for atoms without one, which ApplyScale leaves
             // unused since those atoms take the local scale path.
@@ -1121,7 +1122,7 @@ namespace BlenderSuite
         /// </summary>
         private Vector3 GetMouseWorldPos(Camera cam) { Vector3 mousePos = Input.mousePosition; mousePos.z = objectDepth; return cam.ScreenToWorldPoint(mousePos); }
         
-        private JSONStorableFloat GetAtomScaleParam(Atom atom)
+        private static JSONStorableFloat GetAtomScaleParam(Atom atom)
         {
             if (atom == null) return null;
             
@@ -1163,7 +1164,7 @@ namespace BlenderSuite
         /// </summary>
         private class UndoSystem
         {
-            private struct TransformSnapshot { public FreeControllerV3 ctrl; public Vector3 pos; public Quaternion rot; public Vector3 scale; }
+            private struct TransformSnapshot { public FreeControllerV3 ctrl; public Vector3 pos; public Quaternion rot; public Vector3 scale; public float scaleParam; public Transform cuaLoader; public bool isMainController; }
             private class UndoCommand { public List<TransformSnapshot> beforeStates = new List<TransformSnapshot>(); public List<TransformSnapshot> afterStates = new List<TransformSnapshot>(); }
             
             private List<UndoCommand> undoHistory = new List<UndoCommand>();
@@ -1207,6 +1208,8 @@ namespace BlenderSuite
                 } 
             }
             
+            public void AddBeforeState(FreeControllerV3 ctrl) { if (ctrl != null) pendingBeforeState.Add(CreateSnapshot(ctrl)); }
+            
             public void CommitUndoStep()
             {
                 // An operation with no recorded before state adds no undo step.
@@ -1229,7 +1232,8 @@ namespace BlenderSuite
                 pendingBeforeState.Clear();
             }
             
-            private TransformSnapshot CreateSnapshot(FreeControllerV3 ctrl) { return new TransformSnapshot { ctrl = ctrl, pos = ctrl.transform.position, rot = ctrl.transform.rotation, scale = ctrl.transform.localScale }; }
+            // The scale is taken from where ApplyScale keeps it: the scale parameter, the loader or the transform.
+            private TransformSnapshot CreateSnapshot(FreeControllerV3 ctrl) { var t = CreateTargetData(ctrl); return new TransformSnapshot { ctrl = ctrl, pos = t.startPos, rot = t.startRot, scale = t.startScale, scaleParam = t.startAtomScaleParam, cuaLoader = t.cuaLoader, isMainController = t.isMainController }; }
             
             /// <summary>
             /// The pointer indexes the last applied command: undo restores its before states and
@@ -1253,9 +1257,13 @@ namespace BlenderSuite
                     // directly.
                     if (rb != null && !rb.isKinematic) { rb.MovePosition(s.pos); rb.MoveRotation(s.rot); }
                     else { s.ctrl.transform.position = s.pos; s.ctrl.transform.rotation = s.rot; }
-                    // Scale is always written to the controller's own transform, even for atoms
-                    // whose scale is held in a scale parameter or on a CustomUnityAsset loader.
-                    s.ctrl.transform.localScale = s.scale;
+                    // Scale goes back the way ApplyScale set it: through the scale parameter for
+                    // main controllers of atoms that have one, else on the CustomUnityAsset loader
+                    // or the controller's own transform.
+                    var scaleParam = GetAtomScaleParam(s.ctrl.containingAtom);
+                    if (scaleParam != null && s.isMainController) scaleParam.val = s.scaleParam;
+                    else if (s.cuaLoader != null) s.cuaLoader.localScale = s.scale;
+                    else s.ctrl.transform.localScale = s.scale;
                 }
             }
         }

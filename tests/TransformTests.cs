@@ -50,7 +50,7 @@ public class TransformTests : HostTest
     }
 
     [Fact]
-    public void ScaleGoesToTheScaleParamTheLoaderOrTheLocalScale()
+    public void ScaleGoesToTheScaleParamTheLoaderOrTheLocalScaleAndUndoPutsItBack()
     {
         Run("press BackQuote", "select Person", "press S", "type 0.5", "press Return");
         Assert.Equal(0.5f, Host.Atom("Person").GetStorableByID("rescaleObject").GetFloatJSONParam("scale").val, 3);
@@ -68,6 +68,12 @@ public class TransformTests : HostTest
         var screen = Camera.main.WorldToScreenPoint(RHand.transform.position);
         Run("select Person:rHandControl", $"mouse {screen.x + 100} {screen.y}", "press S", $"mouse {screen.x + 150} {screen.y}", "press Return");
         Near(new Vector3(1.5f, 1.5f, 1.5f), RHand.transform.localScale);
+
+        Run("hold LeftControl", "press Z", "press Z", "press Z", "press Z", "press Z");
+        Assert.Equal(1f, Host.Atom("Person").GetStorableByID("rescaleObject").GetFloatJSONParam("scale").val, 3);
+        Assert.Equal(1f, Host.Atom("Cube").GetStorableByID("scale").GetFloatJSONParam("scale").val, 3);
+        Near(Vector3.one, Host.Atom("CUA").GetComponentInChildren<CustomUnityAssetLoader>().transform.localScale);
+        Near(Vector3.one, LHand.transform.localScale);
     }
 
     [Fact]
@@ -101,7 +107,7 @@ public class TransformTests : HostTest
     }
 
     [Fact]
-    public void MirrorMovesThePartnerAcrossTheWorldPlaneAndCancelPutsItBack()
+    public void MirrorMovesThePartnerAcrossTheWorldPlaneAndCancelOrUndoPutsItBack()
     {
         Host.Plugin.Ops.CurrentMirrorMode = MirrorMode.Global;
         Run("press BackQuote", "select Person:lHandControl", "press G", "press X", "type -0.3", "press R", "press Y", "type 30");
@@ -110,6 +116,8 @@ public class TransformTests : HostTest
         Near(new Vector3(0, 330, 0), RHand.transform.rotation.eulerAngles);
         Run("press Escape");
         Near(new Vector3(0.8f, 1.2f, 0.1f), RHand.transform.position);
+        Near(Vector3.zero, RHand.transform.rotation.eulerAngles);
+        Run("press R", "press Y", "type 30", "press Return", "hold LeftControl", "press Z");
         Near(Vector3.zero, RHand.transform.rotation.eulerAngles);
     }
 
