@@ -19,6 +19,7 @@ namespace BlenderSuite
         public HashSet<FreeControllerV3> MultiSelection = new HashSet<FreeControllerV3>();
 
         private bool _isDisabled = false;
+        private bool _atomHandlersAdded = false;
 
         // Modules
         public BlenderOperations Ops;
@@ -65,6 +66,7 @@ namespace BlenderSuite
             {
                 SuperController.singleton.onAtomAddedHandlers += OnAtomListChanged;
                 SuperController.singleton.onAtomRemovedHandlers += OnAtomListChanged;
+                _atomHandlersAdded = true;
             }
         }
 
@@ -76,6 +78,7 @@ namespace BlenderSuite
                 SuperController.singleton.onAtomAddedHandlers -= OnAtomListChanged;
                 SuperController.singleton.onAtomRemovedHandlers -= OnAtomListChanged;
             }
+            _atomHandlersAdded = false;
             UI?.Cleanup();
             Ops?.Cleanup();
             Visualizer?.Cleanup();
@@ -103,6 +106,15 @@ namespace BlenderSuite
         {
             if (_isDisabled) return;
             if (SuperController.singleton == null) return;
+
+            // Enabled before the host's controller existed, the plug-in adds its atom handlers
+            // once the controller is there.
+            if (!_atomHandlersAdded)
+            {
+                SuperController.singleton.onAtomAddedHandlers += OnAtomListChanged;
+                SuperController.singleton.onAtomRemovedHandlers += OnAtomListChanged;
+                _atomHandlersAdded = true;
+            }
 
             // Counts down once per frame and stops at zero.
             if (SelectionSyncCooldown > 0) SelectionSyncCooldown--;

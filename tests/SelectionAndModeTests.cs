@@ -114,6 +114,18 @@ public class SelectionAndModeTests : HostTest
         Assert.Contains("Uncategorized", EngineLoop.LastGui);
         Run("remove CUA", "");
         Assert.DoesNotContain("CUA", EngineLoop.LastGui);
+
+        // A plug-in enabled before the host's controller exists is told of changes all the same.
+        Host.Unload();
+        var game = SuperController.singleton;
+        SuperController.singleton = null;
+        var early = new GameObject("EarlyLoader");
+        early.AddComponent<BlenderSuite.BlenderSuitePlugin>();
+        Run("");
+        SuperController.singleton = game;
+        Run("wait 5", "remove Lamp", "");
+        Assert.DoesNotContain("Light", EngineLoop.LastGui);
+        UnityEngine.Object.Destroy(early);
     }
 
     [Fact]
