@@ -72,7 +72,7 @@ namespace BlenderSuite
             _undo = new UndoSystem();
         }
         
-        public void Cleanup() { DestroyTrap(); _undo.Clear(); }
+        public void Cleanup() { DestroyTrap(); _undo.Clear(); if (stylesInitialized) { UnityEngine.Object.Destroy(styleStatus.normal.background); stylesInitialized = false; } }
         
         public void OnSceneLoaded() 
         { 

@@ -80,6 +80,9 @@ namespace BlenderSuite
             if (texHover) UnityEngine.Object.Destroy(texHover);
             if (texActive) UnityEngine.Object.Destroy(texActive);
             if (texMulti) UnityEngine.Object.Destroy(texMulti);
+            // The toggle buttons' backgrounds are made in InitStyles too, which builds them again
+            // if the plug-in is enabled again.
+            if (stylesInitialized) { UnityEngine.Object.Destroy(styleBtnOn.normal.background); UnityEngine.Object.Destroy(styleBtnOff.normal.background); UnityEngine.Object.Destroy(styleBtnToggleActive.normal.background); stylesInitialized = false; }
 
             // Dispose of pooled collections
             RecycleCollections();
